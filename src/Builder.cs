@@ -159,7 +159,7 @@ namespace GModAddonShrinker
             if (t != null && (t.PlannedFormat >= 0 || t.PlannedLevels != 0))
             {
                 // lin is true only for colour textures that aren't normal maps.
-                bool lin = t.Kind == TextureKind.Color && !t.IsNormalMap;
+                bool lin = t.Kind == TexKind.Colour && !t.IsNormalMap;
                 if (t.Info.Single)
                     data = VtfInfo.Resize(data, t.PlannedLevels, t.OutFormat, lin, t.IsNormalMap);
                 else if (t.PlannedFormat >= 0)

@@ -17,6 +17,10 @@ static partial class FolderPicker {
     const uint FOS_FORCEFILESYSTEM = 0x00000040;
     const uint SIGDN_FILESYSPATH = 0x80058000u;
 
+    // Windows' own file open dialog (CLSID_FileOpenDialog).
+    [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+    class FileOpenDialogCom { }
+
     /// <summary>
     /// Methods must be declared in the exact order of the native interface table, starting with
     /// Show, because COM calls them by slot position. Removing or reordering an unused entry would
@@ -101,6 +105,19 @@ static partial class FolderPicker {
             Marshal.ReleaseComObject(dialog);
         }
     }
+}
+
+// Source's hit groups, the numbers a model's hitboxes carry.
+public static class HeGear {
+    public const int G_Generic = 0;
+    public const int G_Head = 1;
+    public const int G_Chest = 2;
+    public const int G_Stomach = 3;
+    public const int G_LArm = 4;
+    public const int G_RArm = 5;
+    public const int G_LLeg = 6;
+    public const int G_RLeg = 7;
+    public const int G_Gear = 10;
 }
 
 // 3D overlay that sits on top of the viewport rather than inside it.

@@ -674,7 +674,7 @@ namespace GModAddonShrinker
             wsEmpty.Visibility = entries.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             wsScroll.Visibility = entries.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             int ready = entries.Count(e => e.State == WorkshopQueue.State.Ready);
-            int pending = entries.Count(e => e.State == WorkshopQueue.State.Checking
+            int pending = entries.Count(e => e.State == WorkshopQueue.State.LookingUp
                 || e.State == WorkshopQueue.State.Waiting || e.State == WorkshopQueue.State.Downloading);
             // Everything neither ready nor still in progress counts as failed.
             int failed = entries.Count - ready - pending;

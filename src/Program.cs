@@ -19,6 +19,11 @@ namespace GModAddonShrinker
             if (args.Length > 0 && !(args.Length == 1 && System.IO.Directory.Exists(args[0])))
                 return RunCli(args);
 
+            return RunWindow(args);
+        }
+
+        private static int RunWindow(string[] args)
+        {
             var app = Ui.EnsureApp();
             app.DispatcherUnhandledException += (s, e) =>
             {

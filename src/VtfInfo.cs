@@ -257,7 +257,7 @@ namespace GModAddonShrinker {
       }
     }
     //RGBA8888 image out of one of the save formats (converting DXT ones through the block codec)
-    static byte[] Pixels(byte[] data, long off, int fmt, int w, int h) {
+    internal static byte[] Pixels(byte[] data, long off, int fmt, int w, int h) {
       if (fmt == 13 || fmt == 15) return Dxt.Decode(data, (int)off, w, h, fmt == 15);
       byte[] p = new byte[(long)w * h * 4];
       ToRgba(data, off, fmt, w * h, p);
