@@ -193,7 +193,7 @@ namespace GModAddonShrinker
         /// <summary>The models that get a size of their own in the window: those with a texture that can be shrunk.</summary>
         public List<ModelInfo> SizeModels()
         {
-            return Models.Where(m => TexturesOf(m).Any(t => t.Info.Problem == null && t.Kind != TexKind.Warp && t.Info.Sizes > 1)).ToList();
+            return Models.Where(m => TexturesOf(m).Any(t => Planner.SideNow(t) > 0)).ToList();
         }
 
         /// <summary>The model's file name, or its path under models/ when another model shares that name.</summary>

@@ -44,6 +44,7 @@ namespace GModAddonShrinker.Tests
             for (int l = count - 1; l >= 0; l--)
             {
                 int lw = Math.Max(1, w >> l), lh = Math.Max(1, h >> l);
+                if (format == 14) { bw.Write(new byte[((lw + 3) / 4) * ((lh + 3) / 4) * 16]); continue; }
                 for (int i = 0; i < lw * lh; i++)
                     switch (format)
                     {
