@@ -106,7 +106,7 @@ namespace GModAddonShrinker
         {
             var members = new Dictionary<ulong, List<ulong>>();
             foreach (var c in List(Post("GetCollectionDetails", "collectioncount", ids), "collectiondetails"))
-                if (Num(c, "result") == 1)
+                if (Num(c, "result") == 1 && List(c, "children").Any())
                     members[Num(c, "publishedfileid")] = List(c, "children").Where(x => Num(x, "filetype") == 0)
                         .OrderBy(x => Num(x, "sortorder")).Select(x => Num(x, "publishedfileid")).ToList();
 
