@@ -158,20 +158,29 @@ namespace GModAddonShrinker
             // when PlannedLevels is non-zero.
             if (t != null && (t.PlannedFormat >= 0 || t.PlannedLevels != 0))
             {
-                // lin is true only for colour textures that aren't normal maps.
-                bool lin = t.Kind == TexKind.Colour && !t.IsNormalMap;
-                if (t.Info.Single)
-                    data = VtfInfo.Resize(data, t.PlannedLevels, t.OutFormat, lin, t.IsNormalMap);
-                else if (t.PlannedFormat >= 0)
-                    data = VtfInfo.ConvertToDxt(data, t.PlannedLevels, t.PlannedFormat == 15, lin);
-                else
-                    data = VtfInfo.DropTopMips(data, t.PlannedLevels);
+                data = Rework(data, t, t.PlannedLevels, t.PlannedFormat);
                 // Stop if the plan no longer matches the file on disk, rather than ship a
                 // texture that wasn't shrunk as planned.
                 if (data.Length != t.SizeAfter(t.PlannedLevels))
                     throw new InvalidDataException(f.RelPath + " changed on disk since it was scanned. Please re-open the folder.");
             }
             return data;
+        }
+
+        /// <summary>
+        /// A texture's bytes with the given levels cut and format (-1 = its own) applied; the
+        /// bytes themselves when neither is planned. The preview reads textures through this too.
+        /// </summary>
+        internal static byte[] Rework(byte[] data, TextureEntry t, int levels, int format)
+        {
+            if (t == null || (format < 0 && levels == 0)) return data;
+            // lin is true only for colour textures that aren't normal maps.
+            bool lin = t.Kind == TexKind.Colour && !t.IsNormalMap;
+            if (t.Info.Single)
+                return VtfInfo.Resize(data, levels, format >= 0 ? format : t.Info.Format, lin, t.IsNormalMap);
+            if (format >= 0)
+                return VtfInfo.ConvertToDxt(data, levels, format == 15, lin);
+            return VtfInfo.DropTopMips(data, levels);
         }
         /// <summary>Files the Workshop build would leave out: paths it doesn't allow, and
         /// paths that repeat another one apart from case.</summary>

@@ -59,18 +59,8 @@ namespace GModAddonShrinker
         {
             Kept k;
             if (path == null || !pack.TryGetValue(path.Replace('\\', '/').ToLowerInvariant(), out k)) return null;
-            try { return k.File.NewContent ?? Planned(File.ReadAllBytes(k.File.FullPath), k.File.Texture, k.Levels, k.Format); }
+            try { return k.File.NewContent ?? Builder.Rework(File.ReadAllBytes(k.File.FullPath), k.File.Texture, k.Levels, k.Format); }
             catch (IOException) { return null; }
-        }
-
-        /// <summary>A texture's bytes with the plan's levels and format applied, as Builder writes them.</summary>
-        public static byte[] Planned(byte[] data, TextureEntry t, int levels, int format)
-        {
-            if (t == null || (format < 0 && levels == 0)) return data;
-            bool lin = t.Kind == TexKind.Colour && !t.IsNormalMap;
-            if (t.Info.Single) return VtfInfo.Resize(data, levels, format >= 0 ? format : t.Info.Format, lin, t.IsNormalMap);
-            if (format >= 0) return VtfInfo.ConvertToDxt(data, levels, format == 15, lin);
-            return VtfInfo.DropTopMips(data, levels);
         }
 
         FoundIn Where(string rel)
@@ -131,7 +121,9 @@ namespace GModAddonShrinker
             foreach (var k in new[] { "$bumpmap", "$normalmap", "$envmapmask", "$phongexponenttexture", "$lightwarptexture", "$detail" })
             {
                 var v = get(k);
-                if (string.IsNullOrEmpty(v) || Where("materials/" + Mdl.Norm(v) + ".vtf") == FoundIn.Pack || Where("materials/" + Mdl.Norm(v) + ".vtf") == FoundIn.Game) continue;
+                if (string.IsNullOrEmpty(v)) continue;
+                var where = Where("materials/" + Mdl.Norm(v) + ".vtf");
+                if (where == FoundIn.Pack || where == FoundIn.Game) continue;
                 c.Notes.Add("Its " + k + " " + Mdl.Norm(v) + " isn't there, so that effect is lost; the rest of the material still shows");
             }
             return c;

@@ -67,7 +67,7 @@ namespace GModAddonShrinker
                 return;
             }
             DecodedTexture d;
-            try { d = PreviewSource.Decode(PreviewSource.Planned(File.ReadAllBytes(t.File.FullPath), t, t.PlannedLevels, t.PlannedFormat), t.Info); }
+            try { d = PreviewSource.Decode(Builder.Rework(File.ReadAllBytes(t.File.FullPath), t, t.PlannedLevels, t.PlannedFormat), t.Info); }
             catch (Exception ex) { d = new DecodedTexture { Problem = ex.Message.TrimEnd('.') }; }
             if (d.Problem != null || d.Bgra == null)
             {

@@ -134,7 +134,8 @@ namespace GModAddonShrinker
             if (!details.TryGetValue(id, out d) || Num(d, "result") != 1) { it.Problem = "not found on the Workshop (removed, or not public)"; return it; }
             it.Name = Str(d, "title");
             it.Size = (long)Num(d, "file_size");
-            it.PreviewUrl = string.IsNullOrEmpty(Str(d, "preview_url")) ? null : Str(d, "preview_url");
+            var preview = Str(d, "preview_url");
+            it.PreviewUrl = string.IsNullOrEmpty(preview) ? null : preview;
             var tags = List(d, "tags").Select(t => Str(t, "tag")).ToList();
             if (Num(d, "consumer_app_id") != 4000) it.Problem = "not a Garry's Mod item";
             else if (Num(d, "banned") != 0) it.Problem = "banned from the Workshop";
