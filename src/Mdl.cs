@@ -98,11 +98,24 @@ namespace GModAddonShrinker
                     End = end < lua.Length && lua[end] == ';' ? end + 1 : end,
                     Role = m.Groups[1].Value == "Model" ? ModelRole.Player : m.Groups[1].Value == "Hands" ? ModelRole.Hands : ModelRole.Npc
                 };
-                foreach (Match s in Regex.Matches(lua.Substring(open, end - open), @"[""']([^""'\n]+\.mdl)[""']", RegexOptions.IgnoreCase))
-                    c.ModelPaths.Add(s.Groups[1].Value.Replace('\\', '/').ToLowerInvariant().TrimStart('/'));
+                AddPaths(c, lua.Substring(open, end - open));
+                // list.Set("NPC", "npc_x", NPC) hands on a table filled before it: the nearest NPC = { … } above.
+                var name = Regex.Match(lua.Substring(open, end - open), @",\s*([A-Za-z_]\w*)\s*\)$");
+                if (c.Role == ModelRole.Npc && c.ModelPaths.Count == 0 && name.Success)
+                {
+                    var table = Regex.Matches(lua.Substring(0, m.Index), @"\b" + name.Groups[1].Value + @"\s*=\s*\{").Cast<Match>().LastOrDefault();
+                    int tableEnd = table == null ? -1 : Close(lua, table.Index + table.Length - 1);
+                    if (tableEnd > 0) AddPaths(c, lua.Substring(table.Index, tableEnd - table.Index));
+                }
                 calls.Add(c);
             }
             return calls;
+        }
+
+        static void AddPaths(Call c, string text)
+        {
+            foreach (Match s in Regex.Matches(text, @"[""']([^""'\n]+\.mdl)[""']", RegexOptions.IgnoreCase))
+                c.ModelPaths.Add(s.Groups[1].Value.Replace('\\', '/').ToLowerInvariant().TrimStart('/'));
         }
 
         /// <summary>Index just past the bracket that closes the one at open, skipping strings and comments; -1 when it never closes.</summary>

@@ -13,6 +13,9 @@ namespace GModAddonShrinker
         private static TextureWindow current;
 
         private TextureRow row;
+        private TextureRow drawnRow;
+        private int drawnLevels, drawnFormat;
+        private bool drawnExcluded;
         private readonly Image image = new Image { Stretch = Stretch.Uniform };
         private readonly TextBlock info = new TextBlock { Margin = new Thickness(16, 12, 16, 14), TextWrapping = TextWrapping.Wrap };
 
@@ -50,7 +53,7 @@ namespace GModAddonShrinker
             current.Redraw();
         }
 
-        /// <summary>Redraws the texture at its newly planned size.</summary>
+        /// <summary>Redraws the texture at its newly planned size, when its plan changed.</summary>
         public static void PlanChanged() { if (current != null) current.Redraw(); }
 
         public static void CloseIfOpen() { if (current != null) current.Close(); }
@@ -58,6 +61,8 @@ namespace GModAddonShrinker
         private void Redraw()
         {
             var t = row.T;
+            if (row == drawnRow && t.PlannedLevels == drawnLevels && t.PlannedFormat == drawnFormat && t.File.Excluded == drawnExcluded) return;
+            drawnRow = row; drawnLevels = t.PlannedLevels; drawnFormat = t.PlannedFormat; drawnExcluded = t.File.Excluded;
             Title = row.FileName;
             string now = t.DimsNow + " " + VtfInfo.FormatName(t.Info.Format) + ", " + Fmt.Size(t.File.Size);
             if (t.File.Excluded)

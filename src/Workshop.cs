@@ -129,7 +129,7 @@ namespace GModAddonShrinker
 
         static WorkshopItem Item(ulong id, ulong source, string collection, Dictionary<ulong, Dictionary<string, object>> details)
         {
-            var it = new WorkshopItem { Id = id, SourceId = source, Collection = collection, Url = WorkshopUpload.ItemUrl(id) };
+            var it = new WorkshopItem { Id = id, SourceId = source, Collection = collection, Url = WorkshopUpload.ItemUrl(id), Name = "Workshop item " + id };
             Dictionary<string, object> d;
             if (!details.TryGetValue(id, out d) || Num(d, "result") != 1) { it.Problem = "not found on the Workshop (removed, or not public)"; return it; }
             it.Name = Str(d, "title");

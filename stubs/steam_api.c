@@ -2,9 +2,9 @@
  * Stand-in for Steam and Garry's Mod's steam_api DLL, for runs and tests here. It exports the
  * SteamAPI_* functions SteamSession looks up and works on the folder that plays the Workshop
  * for the web API stand-in (GCFORGE_WORKSHOP: one folder per item id holding its .gma and
- * item.json) and on the stand-in Steam install (GCFORGE_STEAM_ROOT). Downloads copy an item's
- * .gma into steamapps/workshop/content/4000/<id>/, uploads store the content folder's .gma as an
- * item, a piece per RunCallbacks. GCFORGE_STEAM_RUNNING=0 tells it that Steam isn't running.
+ * item.json) and on the stand-in Steam install (GCFORGE_STEAM_ROOT). Downloads replace
+ * steamapps/workshop/content/4000/<id>/ with a copy of the item's .gma, uploads store the content
+ * folder's .gma as an item, a piece per RunCallbacks. GCFORGE_STEAM_RUNNING=0 tells it that Steam isn't running.
  * The rich presence is kept in <steam root>/rich_presence.txt.
  *     gcc -shared -fPIC -o <GarrysMod>/bin/win64/steam_api64.dll stubs/steam_api.c
  */
@@ -118,7 +118,7 @@ static Call *find_call(uint64_t h)
 
 /* ---- items: item.json beside the .gma, one key per line ---- */
 
-typedef struct { char title[129]; int visibility; unsigned owner; unsigned updated; } Meta;
+typedef struct { char title[129], description[8001]; int visibility; unsigned owner; unsigned updated; } Meta;
 
 static void json_str(FILE *f, const char *s)
 {
@@ -133,9 +133,21 @@ static void json_str(FILE *f, const char *s)
     fputc('"', f);
 }
 
+/* A JSON string's text, from just past its opening quote, as json_str wrote it. */
+static void json_text(const char *s, char *out, int max)
+{
+    int o = 0;
+    for (; *s && *s != '"' && o < max; s++) {
+        if (*s == '\\' && s[1] == 'u') { out[o++] = (char)strtol((char[]){ s[2], s[3], s[4], s[5], 0 }, NULL, 16); s += 5; }
+        else if (*s == '\\' && s[1]) { s++; out[o++] = *s == 'n' ? '\n' : *s; }
+        else out[o++] = *s;
+    }
+    out[o] = 0;
+}
+
 static bool read_meta(uint64_t id, Meta *m)
 {
-    char dir[4096], p[4096], line[9000];
+    char dir[4096], p[4096], line[40000];
     item_dir(dir, id);
     path2(p, dir, "item.json");
     FILE *f = fopen(p, "r");
@@ -145,14 +157,8 @@ static bool read_meta(uint64_t id, Meta *m)
         sscanf(line, "\"owner\": %u", &m->owner);
         sscanf(line, "\"visibility\": %d", &m->visibility);
         sscanf(line, "\"updated\": %u", &m->updated);
-        if (strncmp(line, "\"title\": \"", 10) == 0) {
-            int o = 0;
-            for (char *s = line + 10; *s && *s != '"' && o < 128; s++) {
-                if (*s == '\\' && s[1]) { s++; m->title[o++] = *s == 'n' ? '\n' : *s; }
-                else m->title[o++] = *s;
-            }
-            m->title[o] = 0;
-        }
+        if (strncmp(line, "\"title\": \"", 10) == 0) json_text(line + 10, m->title, 128);
+        if (strncmp(line, "\"description\": \"", 16) == 0) json_text(line + 16, m->description, 8000);
     }
     fclose(f);
     return true;
@@ -183,7 +189,7 @@ static void write_meta(Update *u)
     fprintf(f, "\"visibility\": %d,\n", u->visibility_set ? u->visibility : had ? old.visibility : 0);
     fprintf(f, "\"updated\": %u,\n", (unsigned)time(NULL));
     fputs("\"title\": ", f); json_str(f, u->title ? u->title : had ? old.title : ""); fputs(",\n", f);
-    fputs("\"description\": ", f); json_str(f, u->description ? u->description : ""); fputs(",\n", f);
+    fputs("\"description\": ", f); json_str(f, u->description ? u->description : had ? old.description : ""); fputs(",\n", f);
     fputs("\"tags\": [", f);
     for (int i = 0; i < u->ntags; i++) { if (i) fputs(", ", f); json_str(f, u->tags[i]); }
     fputs("]\n}\n", f);
@@ -265,6 +271,10 @@ bool SteamAPI_ISteamUGC_DownloadItem(void *self, uint64_t id, bool high)
     Download *d = find_download(id);
     if (!d) { if (ndownloads >= MAX) return false; d = &downloads[ndownloads++]; memset(d, 0, sizeof *d); d->id = id; }
     content_dir(d->folder, id);
+    /* Steam replaces the item's folder: nothing of an older version stays beside the new one. */
+    char cmd[4200];
+    snprintf(cmd, sizeof cmd, "rm -rf '%s'", d->folder);
+    if (system(cmd) != 0) return false;
     mkdirs(d->folder);
     const char *name = strrchr(gma, '/') + 1;
     path2(to, d->folder, name);

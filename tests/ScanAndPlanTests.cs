@@ -79,6 +79,18 @@ namespace GModAddonShrinker.Tests
             Assert.Equal("local x = 1\nplayer_manager.AddValidHands( \"A\", \"models/weapons/c_a.mdl\", 0, \"0\" )\n" +
                 "player_manager.AddValidModel(\"A\", \"models/player/a.mdl\")\nprint(\"done\")\n",
                 LuaTidy.Tidy(lua, new List<string>(), true));
+
+            // The NPC's table filled first and handed on by name: its model is still the NPC's.
+            var root = Make.PlayerAddon();
+            Make.Write(root, "models/npc/testnpc.mdl", Make.Mdl(new[] { "body" }, new[] { "models/hero/" }));
+            Make.Text(root, "lua/autorun/testnpc.lua", "local NPC = { Name = \"Test Guy NPC\", Class = \"npc_citizen\", Model = \"models/npc/testnpc.mdl\" }\n" +
+                "list.Set( \"NPC\", \"npc_testguy\", NPC )\n");
+            var a = Addon.Scan(root, null);
+            Assert.Equal(ModelRole.Npc, a.Models.Single(m => m.Path == "models/npc/testnpc.mdl").Role);
+            Planner.Plan(a, new Options { RemoveNpcs = true });
+            Assert.Equal("NPC model", a.Files.Single(f => f.RelPath == "models/npc/testnpc.mdl").Reason);
+            Assert.Equal("local NPC = { Name = \"Test Guy NPC\", Class = \"npc_citizen\", Model = \"models/npc/testnpc.mdl\" }\n",
+                Addon.Latin1.GetString(a.Files.Single(f => f.RelPath == "lua/autorun/testnpc.lua").NewContent));
         }
 
         [Fact]

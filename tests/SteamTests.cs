@@ -46,7 +46,7 @@ namespace GModAddonShrinker.Tests
 
             UploadResult made;
             using (var steam = WorkshopUpload.Open())
-                made = steam.Upload(new UploadRequest { Title = "Upload me", Description = "Shrunk", ContentFolder = folder, PreviewFile = picture,
+                made = steam.Upload(new UploadRequest { Title = "Upload me", Description = "Shrunk\r\nto fit", ContentFolder = folder, PreviewFile = picture,
                     Tags = new List<string> { "Fun" }, Visibility = WorkshopVisibility.Unlisted }, null, CancellationToken.None);
             Assert.True(made.Created);
             var item = Path.Combine(Stubs.Workshop, made.Id.ToString());
@@ -62,6 +62,7 @@ namespace GModAddonShrinker.Tests
             Assert.Contains("\"visibility\": 3", meta);
             Assert.Contains("\"tags\": [\"Addon\", \"Model\", \"Fun\"]", meta);
             Assert.True(File.Exists(Path.Combine(item, "preview.jpg")));
+            Assert.Equal(0, Make.Run(out var text, "--workshop", Stubs.Link(made.Id), "--pack-name", "v1", "--pack-dir", Make.TempDir("packs"), "--plan-only"));
 
             File.Delete(gma);
             GmaWriter.Write(Path.Combine(folder, "v2.gma"), "Upload me", "{}",
@@ -79,6 +80,13 @@ namespace GModAddonShrinker.Tests
             Assert.False(File.Exists(Path.Combine(item, "Upload me.gma")));
             ReadGma(Path.Combine(item, "v2.gma"), out files);
             Assert.Equal(new[] { "lua/autorun/v2.lua" }, files.Keys);
+            Assert.Contains("\"description\": \"Shrunk\\u000d\\nto fit\"", File.ReadAllText(Path.Combine(item, "item.json")));
+
+            // Made again from its link, the pack holds the update alone.
+            var parent = Make.TempDir("packs");
+            Assert.Equal(0, Make.Run(out text, "--workshop", Stubs.Link(made.Id), "--pack-name", "v2", "--pack-dir", parent, "--plan-only"));
+            Assert.True(File.Exists(Path.Combine(parent, "v2", "lua", "autorun", "v2.lua")), text);
+            Assert.False(File.Exists(Path.Combine(parent, "v2", "lua", "autorun", "hero.lua")));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,6 +99,13 @@ namespace GModAddonShrinker.Tests
                 foreach (Match m in Regex.Matches(code, @"root\.FindResource\(""(\w+)""\)"))
                     Assert.Contains(xaml.Root.Descendants(), e => e.Name.LocalName == "Style" && (string)e.Attribute(X + "Key") == m.Groups[1].Value);
             }
+            // The window plans as the command line does without flags until the user changes something.
+            var main = Shipped(program, "Main.xaml").Descendants().Where(e => e.Attribute(X + "Name") != null).ToDictionary(e => (string)e.Attribute(X + "Name"));
+            var o = new Options();
+            foreach (var (toggle, on) in new[] { ("VtxToggle", o.RemoveUnusedVtx), ("JunkToggle", o.RemoveJunk), ("UnusedTexToggle", o.RemoveUnusedMaterials),
+                ("HandsToggle", o.RemoveHands), ("NpcToggle", o.RemoveNpcs), ("DetailToggle", o.DetailFirst), ("DxtToggle", o.ConvertUncompressed) })
+                Assert.True(on == ((string)main[toggle].Attribute("IsChecked") == "True"), toggle + " doesn't start as Options does");
+            Assert.Equal(o.LimitMB, double.Parse((string)main["LimitBox"].Attribute("Text"), CultureInfo.InvariantCulture));
             Assert.Equal("FontFamily", theme["Icons"].Name.LocalName);
             using (var logo = program.GetManifestResourceStream("logo.png"))
             {

@@ -86,6 +86,7 @@ namespace GModAddonShrinker.Tests
             Assert.Null(items[0].Problem);
             Assert.Equal("not a Garry's Mod item", items[2].Problem);
             Assert.StartsWith("not found", items[3].Problem);
+            Assert.Equal("Workshop item " + gone, items[3].Name);
 
             var api = Environment.GetEnvironmentVariable("GCFORGE_STEAM_WEB_API");
             try
