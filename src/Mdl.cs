@@ -98,9 +98,10 @@ namespace GModAddonShrinker
                     End = end < lua.Length && lua[end] == ';' ? end + 1 : end,
                     Role = m.Groups[1].Value == "Model" ? ModelRole.Player : m.Groups[1].Value == "Hands" ? ModelRole.Hands : ModelRole.Npc
                 };
-                AddPaths(c, lua.Substring(open, end - open));
+                string args = lua.Substring(open, end - open);
+                AddPaths(c, args);
                 // list.Set("NPC", "npc_x", NPC) hands on a table filled before it: the nearest NPC = { … } above.
-                var name = Regex.Match(lua.Substring(open, end - open), @",\s*([A-Za-z_]\w*)\s*\)$");
+                var name = Regex.Match(args, @",\s*([A-Za-z_]\w*)\s*\)$");
                 if (c.Role == ModelRole.Npc && c.ModelPaths.Count == 0 && name.Success)
                 {
                     var table = Regex.Matches(lua.Substring(0, m.Index), @"\b" + name.Groups[1].Value + @"\s*=\s*\{").Cast<Match>().LastOrDefault();

@@ -63,6 +63,13 @@ static void mkdirs(const char *path)
     mkdir(p, 0755);
 }
 
+static bool remove_tree(const char *dir)
+{
+    char cmd[4200];
+    snprintf(cmd, sizeof cmd, "rm -rf '%s'", dir);
+    return system(cmd) == 0;
+}
+
 static long long file_size(const char *p)
 {
     struct stat st;
@@ -272,9 +279,7 @@ bool SteamAPI_ISteamUGC_DownloadItem(void *self, uint64_t id, bool high)
     if (!d) { if (ndownloads >= MAX) return false; d = &downloads[ndownloads++]; memset(d, 0, sizeof *d); d->id = id; }
     content_dir(d->folder, id);
     /* Steam replaces the item's folder: nothing of an older version stays beside the new one. */
-    char cmd[4200];
-    snprintf(cmd, sizeof cmd, "rm -rf '%s'", d->folder);
-    if (system(cmd) != 0) return false;
+    if (!remove_tree(d->folder)) return false;
     mkdirs(d->folder);
     const char *name = strrchr(gma, '/') + 1;
     path2(to, d->folder, name);
@@ -421,10 +426,9 @@ uint64_t SteamAPI_ISteamUGC_DeleteItem(void *s, uint64_t id)
 {
     (void)s;
     Call *c = new_call(3417, 16);
-    char dir[4096], cmd[4200];
+    char dir[4096];
     item_dir(dir, id);
-    bool there = file_size(dir) >= 0;
-    if (there) { snprintf(cmd, sizeof cmd, "rm -rf '%s'", dir); there = system(cmd) == 0; }
+    bool there = file_size(dir) >= 0 && remove_tree(dir);
     *(int32_t *)c->data = there ? 1 : 9;
     *(uint64_t *)(c->data + 8) = id;
     c->done = true;
