@@ -356,19 +356,17 @@ uint64_t SteamAPI_ISteamUGC_StartItemUpdate(void *self, uint32_t app, uint64_t i
 
 static Update *update(uint64_t h) { return h < (uint64_t)nupdates ? &updates[h] : NULL; }
 
-static bool set_text(uint64_t h, char **field, const char *text)
+static bool set_text(char **field, const char *text)
 {
-    Update *u = update(h);
-    if (!u) return false;
     free(*field);
     *field = strdup(text);
     return true;
 }
 
-bool SteamAPI_ISteamUGC_SetItemTitle(void *s, uint64_t h, const char *t) { (void)s; return update(h) && set_text(h, &update(h)->title, t); }
-bool SteamAPI_ISteamUGC_SetItemDescription(void *s, uint64_t h, const char *t) { (void)s; return update(h) && set_text(h, &update(h)->description, t); }
-bool SteamAPI_ISteamUGC_SetItemContent(void *s, uint64_t h, const char *t) { (void)s; return update(h) && file_size(t) >= 0 && set_text(h, &update(h)->content, t); }
-bool SteamAPI_ISteamUGC_SetItemPreview(void *s, uint64_t h, const char *t) { (void)s; return update(h) && file_size(t) > 0 && set_text(h, &update(h)->preview, t); }
+bool SteamAPI_ISteamUGC_SetItemTitle(void *s, uint64_t h, const char *t) { (void)s; return update(h) && set_text(&update(h)->title, t); }
+bool SteamAPI_ISteamUGC_SetItemDescription(void *s, uint64_t h, const char *t) { (void)s; return update(h) && set_text(&update(h)->description, t); }
+bool SteamAPI_ISteamUGC_SetItemContent(void *s, uint64_t h, const char *t) { (void)s; return update(h) && file_size(t) >= 0 && set_text(&update(h)->content, t); }
+bool SteamAPI_ISteamUGC_SetItemPreview(void *s, uint64_t h, const char *t) { (void)s; return update(h) && file_size(t) > 0 && set_text(&update(h)->preview, t); }
 
 bool SteamAPI_ISteamUGC_SetItemVisibility(void *s, uint64_t h, int v)
 {
