@@ -1063,10 +1063,11 @@ namespace GModAddonShrinker
                         c.Button.IsChecked = pickedSide == 0 ? c.Recommended : side == pickedSide;
                     }
                 }
-                sizePickerBox.Visibility = sides.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+                sizePickerBox.Visibility = sides.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
                 sizeHint.Text = sides.Count == 0 && modelSides.Count > 0
                     ? "Every model has its own texture size (under Advanced), so there's nothing left for this to change."
                     : sides.Count == 0 ? "None of this addon's textures can be shrunk."
+                    : sides.Count == 1 ? "Every texture Auto can change is already as small as it goes, so there's nothing for this to change."
                     : modelSides.Count > 0 ? SizeHintText + " Models given their own size under Advanced keep it."
                     : SizeHintText;
 
@@ -1094,7 +1095,7 @@ namespace GModAddonShrinker
                             : "No texture bigger than " + square + ": a smaller pack, but blurrier textures."
                     });
                 }
-                PreviewWindow.SetSizes(options, PickSize);
+                PreviewWindow.SetSizes(sides.Count > 1 ? options : null, PickSize);
             }
             finally { fillingPicker = false; }
         }

@@ -407,7 +407,8 @@ namespace GModAddonShrinker {
 			// Disposed before the membership check, so a removed row's source is released too.
 			if (e.Cancel != null) { e.Cancel.Dispose(); e.Cancel = null; }
 
-			if (!entries.Contains(e)) return; // removed while it was going
+			// Removed while it was going, or set Waiting by DownloadAgain, which wants a fresh download.
+			if (!entries.Contains(e) || e.State != State.Downloading) return;
 
 			if (path != null) {
 				e.Item.DownloadPath = path;
