@@ -1,114 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 
 namespace GModAddonShrinker {
-// Opens the Windows Explorer folder picker using its own dialog object.
-static partial class FolderPicker {
-    const uint FOS_PICKFOLDERS = 0x00000020;
-    const uint FOS_FORCEFILESYSTEM = 0x00000040;
-    const uint SIGDN_FILESYSPATH = 0x80058000u;
-
-    // Windows' own file open dialog (CLSID_FileOpenDialog).
-    [ComImport, Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
-    class FileOpenDialogCom { }
-
-    /// <summary>
-    /// Methods must be declared in the exact order of the native interface table, starting with
-    /// Show, because COM calls them by slot position. Removing or reordering an unused entry would
-    /// make every later call hit the wrong method.
-    /// </summary>
-    [ComImport, Guid("42f85136-db7e-439c-85f1-e4075d135fc8"),
-     InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IFileOpenDialog {
-        /// <summary>
-        /// PreserveSig returns the HRESULT instead of throwing, so a cancelled dialog comes back as
-        /// a nonzero value rather than an exception.
-        /// </summary>
-        [PreserveSig] int Show(IntPtr parent);
-        void SetFileTypes(uint count, IntPtr filters);
-        void SetFileTypeIndex(uint index);
-        void GetFileTypeIndex(out uint index);
-        void Advise(IntPtr events, out uint cookie);
-        void Unadvise(uint cookie);
-        void SetOptions(uint options);
-        void GetOptions(out uint options);
-        void SetDefaultFolder(IShellItem item);
-        void SetFolder(IShellItem item);
-        void GetFolder(out IShellItem item);
-        void GetCurrentSelection(out IShellItem item);
-        void SetFileName([MarshalAs(UnmanagedType.LPWStr)] string name);
-        void GetFileName([MarshalAs(UnmanagedType.LPWStr)] out string name);
-        void SetTitle([MarshalAs(UnmanagedType.LPWStr)] string title);
-        void SetOkButtonLabel([MarshalAs(UnmanagedType.LPWStr)] string text);
-        void SetFileNameLabel([MarshalAs(UnmanagedType.LPWStr)] string label);
-        void GetResult(out IShellItem item);
-        void AddPlace(IShellItem item, int place);
-        void SetDefaultExtension([MarshalAs(UnmanagedType.LPWStr)] string ext);
-        void Close(int hr);
-        void SetClientGuid(ref Guid guid);
-        void ClearClientData();
-        void SetFilter(IntPtr filter);
-        void GetResults(out IntPtr items);
-        void GetSelectedItems(out IntPtr items);
-    }
-
-    [ComImport, Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE"),
-     InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    interface IShellItem {
-        void BindToHandler(IntPtr bc, ref Guid bhid, ref Guid riid, out IntPtr ppv);
-        void GetParent(out IShellItem parent);
-        void GetDisplayName(uint sigdn, [MarshalAs(UnmanagedType.LPWStr)] out string name);
-        void GetAttributes(uint mask, out uint attribs);
-        void Compare(IShellItem other, uint hint, out int order);
-    }
-
-    [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
-    static extern void SHCreateItemFromParsingName(
-        string path, IntPtr bc, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, out IShellItem item);
-
-    public static string Pick(Window owner, string title, string startIn) {
-        var dialog = (IFileOpenDialog)new FileOpenDialogCom();
-        try {
-            // FOS_FORCEFILESYSTEM limits the choice to real folders, which is what lets
-            // SIGDN_FILESYSPATH below yield a path.
-            dialog.SetOptions(FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM);
-            dialog.SetTitle(title);
-            // A missing or unparsable start folder is ignored, and the dialog opens at its own
-            // default location.
-            if (!string.IsNullOrEmpty(startIn) && Directory.Exists(startIn)) {
-                try {
-                    IShellItem start;
-                    SHCreateItemFromParsingName(startIn, IntPtr.Zero,
-                        typeof(IShellItem).GUID, out start);
-                    dialog.SetFolder(start);
-                } catch { /* could not open there */ }
-            }
-            IntPtr hwnd = owner != null
-                ? new WindowInteropHelper(owner).Handle : IntPtr.Zero;
-            if (dialog.Show(hwnd) != 0) return null;      // cancelled
-            IShellItem result;
-            dialog.GetResult(out result);
-            string path;
-            result.GetDisplayName(SIGDN_FILESYSPATH, out path);
-            return path;
-        } finally {
-            // Runs on every exit path, including cancel and exceptions.
-            Marshal.ReleaseComObject(dialog);
-        }
-    }
-}
-
 // Source's hit groups, the numbers a model's hitboxes carry.
-public static class HeGear {
+public static class HitGroup {
     public const int G_Generic = 0;
     public const int G_Head = 1;
     public const int G_Chest = 2;
@@ -138,14 +39,14 @@ public sealed class HitboxLayer : FrameworkElement {
 
     public static string GroupName(int g) {
         switch (g) {
-            case HeGear.G_Head:    return "Head";
-            case HeGear.G_Chest:   return "Chest";
-            case HeGear.G_Stomach: return "Stomach";
-            case HeGear.G_LArm:    return "Left arm";
-            case HeGear.G_RArm:    return "Right arm";
-            case HeGear.G_LLeg:    return "Left leg";
-            case HeGear.G_RLeg:    return "Right leg";
-            case HeGear.G_Gear:    return "Gear";
+            case HitGroup.G_Head:    return "Head";
+            case HitGroup.G_Chest:   return "Chest";
+            case HitGroup.G_Stomach: return "Stomach";
+            case HitGroup.G_LArm:    return "Left arm";
+            case HitGroup.G_RArm:    return "Right arm";
+            case HitGroup.G_LLeg:    return "Left leg";
+            case HitGroup.G_RLeg:    return "Right leg";
+            case HitGroup.G_Gear:    return "Gear";
             default:               return "Generic";
         }
     }
@@ -153,35 +54,35 @@ public sealed class HitboxLayer : FrameworkElement {
     // Folds the right arm and leg into their left counterparts.
     public static int KeyGroup(int g) {
         switch (g) {
-            case HeGear.G_RLeg: return HeGear.G_LLeg;
-            case HeGear.G_RArm: return HeGear.G_LArm;
+            case HitGroup.G_RLeg: return HitGroup.G_LLeg;
+            case HitGroup.G_RArm: return HitGroup.G_LArm;
         }
         // Any value from G_Head through G_LLeg, plus G_Gear, passes through unchanged. Everything
         // else becomes G_Generic.
-        return (g >= HeGear.G_Head && g <= HeGear.G_LLeg) || g == HeGear.G_Gear
-            ? g : HeGear.G_Generic;
+        return (g >= HitGroup.G_Head && g <= HitGroup.G_LLeg) || g == HitGroup.G_Gear
+            ? g : HitGroup.G_Generic;
     }
 
     public static string KeyName(int k) {
         switch (k) {
-            case HeGear.G_Head:    return "Head";
-            case HeGear.G_Chest:   return "Chest";
-            case HeGear.G_Stomach: return "Stomach";
-            case HeGear.G_LArm:    return "Arms";
-            case HeGear.G_LLeg:    return "Legs";
-            case HeGear.G_Gear:    return "Gear";
+            case HitGroup.G_Head:    return "Head";
+            case HitGroup.G_Chest:   return "Chest";
+            case HitGroup.G_Stomach: return "Stomach";
+            case HitGroup.G_LArm:    return "Arms";
+            case HitGroup.G_LLeg:    return "Legs";
+            case HitGroup.G_Gear:    return "Gear";
             default:               return "Generic";
         }
     }
     public static Color GroupColor(int g) {
         // Goes through KeyGroup so that left and right limbs share one color.
         switch (KeyGroup(g)) {
-            case HeGear.G_Head:    return Color.FromRgb(255, 210, 77);
-            case HeGear.G_Chest:   return Color.FromRgb(76, 195, 240);
-            case HeGear.G_Stomach: return Color.FromRgb(111, 213, 138);
-            case HeGear.G_LArm:    return Color.FromRgb(180, 156, 255);
-            case HeGear.G_LLeg:    return Color.FromRgb(255, 158, 87);
-            case HeGear.G_Gear:    return Color.FromRgb(142, 227, 216);
+            case HitGroup.G_Head:    return Color.FromRgb(255, 210, 77);
+            case HitGroup.G_Chest:   return Color.FromRgb(76, 195, 240);
+            case HitGroup.G_Stomach: return Color.FromRgb(111, 213, 138);
+            case HitGroup.G_LArm:    return Color.FromRgb(180, 156, 255);
+            case HitGroup.G_LLeg:    return Color.FromRgb(255, 158, 87);
+            case HitGroup.G_Gear:    return Color.FromRgb(142, 227, 216);
             default:               return Color.FromRgb(201, 203, 208);
         }
     }
