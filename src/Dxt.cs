@@ -108,7 +108,7 @@ namespace GModAddonShrinker
 
             // Eight entry palettes are searched with endpoints pulled in a few levels from the raw min and max.
             int[] pal = new int[8], idx = new int[16], bestIdx = new int[16];
-            int best = int.MaxValue, ba0 = 0, ba1 = 0;
+            int best = int.MaxValue, bestA0 = 0, bestA1 = 0;
             for (int d0 = 0; d0 <= 6; d0++)
             {
                 for (int d1 = 0; d1 <= 6; d1++)
@@ -117,7 +117,7 @@ namespace GModAddonShrinker
                     // a0 > a1 is what makes the decoder use the eight entry palette.
                     if (a0 <= a1) continue;
                     int err = AlphaFit(a, a0, a1, pal, idx);
-                    if (err < best) { best = err; ba0 = a0; ba1 = a1; Array.Copy(idx, bestIdx, 16); }
+                    if (err < best) { best = err; bestA0 = a0; bestA1 = a1; Array.Copy(idx, bestIdx, 16); }
                 }
             }
             // The six entry palette has explicit 0 and 255 entries, so opaque and transparent pixels are left out of its range.
@@ -134,11 +134,11 @@ namespace GModAddonShrinker
                         if (a0 > a1) continue;
                         int err = AlphaFit(a, a0, a1, pal, idx);
                         // The strict comparison keeps the eight entry result on a tie.
-                        if (err < best) { best = err; ba0 = a0; ba1 = a1; Array.Copy(idx, bestIdx, 16); }
+                        if (err < best) { best = err; bestA0 = a0; bestA1 = a1; Array.Copy(idx, bestIdx, 16); }
                     }
             }
 
-            output[o] = (byte)ba0; output[o + 1] = (byte)ba1;
+            output[o] = (byte)bestA0; output[o + 1] = (byte)bestA1;
             ulong bits = 0;
             // Sixteen three bit indices need 48 bits, more than a uint holds. Pixel i sits at bit
             // 3i.
@@ -293,7 +293,7 @@ namespace GModAddonShrinker
                 }
 
                 // The pixels are sorted along the axis and every split into four consecutive groups is solved by least squares, with snapped endpoints and a weighted error. The axis is then refit from the best endpoints and the search repeats.
-                float best = float.MaxValue, ba = 0, bg2 = 0, bbb = 0, bbe = 0, bg = 0, bbx = 0;
+                float best = float.MaxValue, bestAr = 0, bestAg = 0, bestBb = 0, bestAb = 0, bestBg = 0, bestBr = 0;
                 for (int iter = 0; iter < 8; iter++)
                 {
                     for (int i = 0; i < 16; i++)
@@ -373,7 +373,7 @@ namespace GModAddonShrinker
                         float errG = cx * cx * alpha2 + dx * dx * beta2 + 2 * (cx * dx * alphabeta - cx * fGa - dx * fGb);
                         float errB = ex * ex * alpha2 + fx * fx * beta2 + 2 * (ex * fx * alphabeta - ex * fBa - fx * fBb);
                         float err2 = errR * mr + errG * mg + errB * mb;
-                        if (err2 < best) { best = err2; anyBetter = true; ba = ax; bg2 = cx; bbe = ex; bbx = bx; bg = dx; bbb = fx; }
+                        if (err2 < best) { best = err2; anyBetter = true; bestAr = ax; bestAg = cx; bestAb = ex; bestBr = bx; bestBg = dx; bestBb = fx; }
                     }
 
                     // No split beat the earlier best, so another pass from this axis would change
@@ -382,7 +382,7 @@ namespace GModAddonShrinker
                     // Saved so the next pass can tell whether the re-sorted order changed.
                     Array.Copy(order, bestOrder, 16);
                     // The new axis runs from endpoint a to endpoint b of the best fit so far.
-                    axis_r = bbx - ba; axis_g = bg - bg2; axis_b = bbb - bbe;
+                    axis_r = bestBr - bestAr; axis_g = bestBg - bestAg; axis_b = bestBb - bestAb;
                     if (Math.Abs(axis_r) + Math.Abs(axis_g) + Math.Abs(axis_b) < 1e-6f) break;
                 }
 
@@ -390,7 +390,7 @@ namespace GModAddonShrinker
                 // colour of its first pixel.
                 if (best == float.MaxValue) { SingleColour(px[0], px[1], px[2], output, o); return; }
 
-                WriteBlock(px, ba, bg2, bbe, bbx, bg, bbb, output, o);
+                WriteBlock(px, bestAr, bestAg, bestAb, bestBr, bestBg, bestBb, output, o);
             }
 
             static float Snap(float v, int grid)
@@ -479,11 +479,11 @@ namespace GModAddonShrinker
                             // A step that makes the endpoints equal is undone, since equal
                             // endpoints switch DXT1 to the three colour palette.
                             if (a == b) { c[i] -= dir; continue; }
-                            uint bb2;
-                            float err2 = BlockError(px, Math.Max(a, b), Math.Min(a, b), out bb2);
+                            uint bits2;
+                            float err2 = BlockError(px, Math.Max(a, b), Math.Min(a, b), out bits2);
                             // Only a strict drop is kept and any other step is reverted, so c
                             // always holds the endpoints behind err and bits.
-                            if (err2 < err) { err = err2; bits = bb2; better = true; }
+                            if (err2 < err) { err = err2; bits = bits2; better = true; }
                             else c[i] -= dir;
                         }
                     }

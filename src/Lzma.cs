@@ -103,8 +103,8 @@ namespace GModAddonShrinker
             var posSlot = Probs(4 << 6);
             var posSpec = Probs(kNumFullDistances - kEndPosModelIndex + 1);
             var posAlign = Probs(16);
-            var lenChoice = Probs(514);
-            var lenLen = Probs(514);
+            var matchLen = Probs(514);
+            var repLen = Probs(514);
 
             rc.Init();
             uint rep0 = 0, rep1 = 0, rep2 = 0, rep3 = 0;
@@ -186,26 +186,26 @@ namespace GModAddonShrinker
                             rep1 = rep0;
                             rep0 = dist;
                         }
-                        len = DecodeLen(rc, lenLen, posState);
+                        len = DecodeLen(rc, repLen, posState);
                         state = state < 7 ? 8 : 11;
                     }
                     else
                     {
                         // A new distance pushes the oldest one, rep3, out of the history.
                         rep3 = rep2; rep2 = rep1; rep1 = rep0;
-                        len = DecodeLen(rc, lenChoice, posState);
+                        len = DecodeLen(rc, matchLen, posState);
                         state = state < 7 ? 7 : 10;
                         uint lenState = Math.Min(len, 3);
-                        uint posSlotv = BitTree(rc, posSlot, (int)lenState << 6, 6);
+                        uint slot = BitTree(rc, posSlot, (int)lenState << 6, 6);
                         // Slots 0–3 are the distance itself.
-                        if (posSlotv < 4) rep0 = posSlotv;
+                        if (slot < 4) rep0 = slot;
                         else
                         {
-                            int half = (int)(posSlotv >> 1) - 1;
+                            int half = (int)(slot >> 1) - 1;
                             // Slot 9 gives half = 3 and a base of 3 << 3 = 24, plus 3 more bits.
-                            uint dist = (2u | (posSlotv & 1)) << half;
-                            if (posSlotv < kEndPosModelIndex)
-                                dist += BitTreeReverse(rc, posSpec, (int)(dist - posSlotv), half);
+                            uint dist = (2u | (slot & 1)) << half;
+                            if (slot < kEndPosModelIndex)
+                                dist += BitTreeReverse(rc, posSpec, (int)(dist - slot), half);
                             else
                             {
                                 // From slot 14 on, the middle bits are sent directly and the low 4

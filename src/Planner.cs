@@ -288,10 +288,10 @@ namespace GModAddonShrinker
             var texList = a.Textures;
             var texIndex = new Dictionary<TextureEntry, int>();
             for (int i = 0; i < texList.Count; i++) texIndex[texList[i]] = i;
-            var hasHand = new HashSet<TextureEntry>();
+            var fixedTextures = new HashSet<TextureEntry>();
             foreach (var m in a.Models)
                 if (o1.ModelSides != null && o1.ModelSides.ContainsKey(m.Key))
-                    hasHand.UnionWith(a.TexturesOf(m));
+                    fixedTextures.UnionWith(a.TexturesOf(m));
 
             int total = 1 << choices.Count;
             var bytesAt = new long[total];
@@ -312,7 +312,7 @@ namespace GModAddonShrinker
                 // the textures that stay out of the side limits.
                 var ok = new List<int>();
                 var model = new List<ModelInfo>();
-                var handCorner = new HashSet<TextureEntry>(hasHand);
+                var unlimited = new HashSet<TextureEntry>(fixedTextures);
                 for (int b = 0; b < choices.Count; b++)
                 {
                     if ((mask & (1 << b)) == 0) continue;
@@ -323,7 +323,7 @@ namespace GModAddonShrinker
                     // gives no cap.
                     if (ch.Model != null && ch.Side >= gotSide[mm, b])
                     {
-                        handCorner.UnionWith(a.TexturesOf(ch.Model));
+                        unlimited.UnionWith(a.TexturesOf(ch.Model));
                         continue;
                     }
                     ok.Add(mm);
@@ -341,7 +341,7 @@ namespace GModAddonShrinker
                     t.SideLimits = new Dictionary<TextureEntry, int>();
                     foreach (var tex in model.SelectMany(m => a.TexturesOf(m)).Distinct())
                     {
-                        if (handCorner.Contains(tex)) continue;
+                        if (unlimited.Contains(tex)) continue;
                         int side = int.MaxValue;
                         // The smallest side that texture reached in any limiting combination.
                         foreach (int mm in ok) side = Math.Min(side, sideCap[mm][texIndex[tex]]);
@@ -378,8 +378,8 @@ namespace GModAddonShrinker
             for (int start = o.MinSize / 2; start >= 64; start /= 2)
             {
                 used.MinSize = start;
-                var planResult2 = Plan(a, used);
-                if (planResult2.After <= planResult2.Target) return planResult2;
+                planResult = Plan(a, used);
+                if (planResult.After <= planResult.Target) return planResult;
             }
             // Still too large: drop the cap and try again.
             if (o.CapBytes > 0)

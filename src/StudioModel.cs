@@ -188,7 +188,7 @@ namespace GModAddonShrinker {
 			if (!vvd.Tag("IDSV")) throw Bad("the .vvd isn't a vertex file");
 			// A .vvd from another compile would give mismatched vertices, so it is refused.
 			if (vvd.I32(8) != checksum) throw Bad("the .vvd doesn't belong to this .mdl (it's from a different compile of the model)");
-			int numLod = vvd.I32(16);
+			int lodVertices = vvd.I32(16);
 			int fixups = vvd.I32(48);
 			long fixOff = vvd.I32(52), vertOff = vvd.I32(56);
 			var order = new List<int>();
@@ -203,7 +203,7 @@ namespace GModAddonShrinker {
 				}
 			} else {
 				// In file order, which lets the vtx stream refer back into this array by number.
-				for (int i = 0; i < numLod; i++) order.Add(i);
+				for (int i = 0; i < lodVertices; i++) order.Add(i);
 			}
 			int nVert = order.Count;
 			m.Positions = new float[nVert * 3]; m.Normals = new float[nVert * 3]; m.Uvs = new float[nVert * 2];
@@ -331,7 +331,7 @@ namespace GModAddonShrinker {
 				// is refused.
 				if (Math.Abs(det) < 1e-9 || double.IsNaN(det)) throw Bad("a bone's pose in the .mdl is broken");
 				// This is the inverse from the adjugate divided by the determinant.
-				var Ri = new double[] { (bR[4]*bR[8]-bR[5]*bR[7])/det, (bR[2]*bR[7]-bR[1]*bR[8])/det, (bR[1]*bR[5]-bR[2]*bR[4])/det,
+				var inverse = new double[] { (bR[4]*bR[8]-bR[5]*bR[7])/det, (bR[2]*bR[7]-bR[1]*bR[8])/det, (bR[1]*bR[5]-bR[2]*bR[4])/det,
 					(bR[5]*bR[6]-bR[3]*bR[8])/det, (bR[0]*bR[8]-bR[2]*bR[6])/det, (bR[2]*bR[3]-bR[0]*bR[5])/det,
 					(bR[3]*bR[7]-bR[4]*bR[6])/det, (bR[1]*bR[6]-bR[0]*bR[7])/det, (bR[0]*bR[4]-bR[1]*bR[3])/det };
 
@@ -343,7 +343,7 @@ namespace GModAddonShrinker {
 					// Each corner's bits pick the bounds: corner 5 (binary 101) takes maxs on X,
 					// mins on Y and maxs on Z.
 					double dx = ((i8 & 1) != 0 ? hi[0] : lo[0]) - bP[0], dy = ((i8 & 2) != 0 ? hi[1] : lo[1]) - bP[1], dz = ((i8 & 4) != 0 ? hi[2] : lo[2]) - bP[2];
-					for (int r = 0; r < 3; r++) hbx.Corners[i8 * 3 + r] = (float)(Ri[r * 3] * dx + Ri[r * 3 + 1] * dy + Ri[r * 3 + 2] * dz);
+					for (int r = 0; r < 3; r++) hbx.Corners[i8 * 3 + r] = (float)(inverse[r * 3] * dx + inverse[r * 3 + 1] * dy + inverse[r * 3 + 2] * dz);
 				}
 				m.Hitboxes.Add(hbx);
 			}

@@ -405,11 +405,11 @@ namespace GModAddonShrinker {
       if (levels <= 0) return data;
       if (levels >= v.MipCount) throw new InvalidDataException("not enough mip levels");
 
-      long beforeOff = 0;
+      long topBytes = 0;
       // The top levels are the largest ones and are stored last, so removing them just cuts the
       // file short by their combined size.
-      for (int i = 0; i < levels; i++) beforeOff += v.MipBytes(i);
-      byte[] o = new byte[data.Length - beforeOff];
+      for (int i = 0; i < levels; i++) topBytes += v.MipBytes(i);
+      byte[] o = new byte[data.Length - topBytes];
       Buffer.BlockCopy(data, 0, o, 0, o.Length);
       BitConverter.GetBytes((ushort)Math.Max(1, v.Width >> levels)).CopyTo(o, 16);
       BitConverter.GetBytes((ushort)Math.Max(1, v.Height >> levels)).CopyTo(o, 18);

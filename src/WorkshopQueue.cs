@@ -252,11 +252,11 @@ namespace GModAddonShrinker {
 
 				// One pasted id can stand for many items, such as a Collection's members, each
 				// carrying it as SourceId.
-				var got1 = got.Where(i => i.SourceId == e.Id).ToList();
+				var members = got.Where(i => i.SourceId == e.Id).ToList();
 				// Members some other row already holds are skipped and counted in extra.
-				var fresh = got1.Where(i => !entries.Any(x => x != e && x.Item != null && x.Item.Id == i.Id)).ToList();
-				extra += got1.Count - fresh.Count;
-				if (got1.Count == 0) { // gone off the workshop, or never there
+				var fresh = members.Where(i => !entries.Any(x => x != e && x.Item != null && x.Item.Id == i.Id)).ToList();
+				extra += members.Count - fresh.Count;
+				if (members.Count == 0) { // gone off the workshop, or never there
 					e.State = State.Unusable;
 					e.Message = "not found on the workshop";
 					UpdateRow(e);
@@ -379,12 +379,9 @@ namespace GModAddonShrinker {
 						finally { cts.Dispose(); }
 					}
 
-					// These copies are what the queued Finished call receives.
-					string dest = got, failmsg = fail; bool wascache = cache;
-					Entry finished = e;
 					// Queued at the same priority as the next Next's Invoke, so this row's outcome
 					// is settled before another row is claimed.
-					dispatcher.BeginInvoke((Action)(() => Finished(finished, dest, failmsg, wascache)));
+					dispatcher.BeginInvoke((Action)(() => Finished(e, got, fail, cache)));
 				}
 			} catch {
 				// the dispatcher winding down while the machine shuts down -- nothing to do
@@ -492,9 +489,8 @@ namespace GModAddonShrinker {
 				Child = g
 			};
 
-			Entry row = e;
-			e.Retry.Click += (s, a) => Retry(row);
-			e.Remove.Click += (s, a) => Remove(row);
+			e.Retry.Click += (s, a) => Retry(e);
+			e.Remove.Click += (s, a) => Remove(e);
 		}
 
 		static string Join(params string[] parts) {
@@ -510,7 +506,7 @@ namespace GModAddonShrinker {
 			// A size of 0 isn't shown.
 			string size = e.Item != null && e.Item.Size > 0 ? Fmt.Size(e.Item.Size) : null;
 			string from = e.Item != null && !string.IsNullOrEmpty(e.Item.Collection) ? "from " + e.Item.Collection : null;
-			string lead = null, low = null;
+			string lead = null, separator = null;
 			string middle;
 			Brush leadBrush = null;
 			switch (e.State) {
@@ -542,11 +538,11 @@ namespace GModAddonShrinker {
 				e.Info.Inlines.Add(new System.Windows.Documents.Run(lead) { Foreground = leadBrush });
 			// Only Ready's lead needs a separator. The Failed and Unusable leads already end in ":
 			// ".
-			low = lead != null && e.State == State.Ready && !string.IsNullOrEmpty(middle) ? "  ·  " : "";
+			separator = lead != null && e.State == State.Ready && !string.IsNullOrEmpty(middle) ? "  ·  " : "";
 			if (!string.IsNullOrEmpty(middle))
-				e.Info.Inlines.Add(new System.Windows.Documents.Run(low + middle));
+				e.Info.Inlines.Add(new System.Windows.Documents.Run(separator + middle));
 
-			e.Info.ToolTip = (lead ?? "") + low + (middle ?? "");
+			e.Info.ToolTip = (lead ?? "") + separator + (middle ?? "");
 			e.Bar.Visibility = e.State == State.Downloading ? Visibility.Visible : Visibility.Collapsed;
 			// Per-mille of Total. Done 250 of Total 1000 gives 250, and Math.Min holds it at 1000
 			// if Done passes a Total that was only the estimate.
