@@ -71,8 +71,6 @@ namespace GModAddonShrinker
             var files = a.Files.Where(f => !f.Excluded).ToList();
             var res = new BuildResult { OutputPath = output, FileCount = files.Count };
 
-            Func<AddonFile, byte[]> load = f => Load(f);
-
             if (asZip)
             {
                 // Build beside the destination so the final move is a rename on the same volume.
@@ -91,7 +89,7 @@ namespace GModAddonShrinker
                         {
                             var f = files[i];
                             if (progress != null) progress(i, files.Count, f.RelPath);
-                            byte[] data = load(f);
+                            byte[] data = Load(f);
                             // Entry names are RelPath as it stands, with '/' separators, under the
                             // root folder when one is included.
                             var e = zip.CreateEntry((includeRootFolder ? root + "/" : "") + f.RelPath,
@@ -130,7 +128,7 @@ namespace GModAddonShrinker
                     var f = files[i];
                     if (progress != null) progress(i, files.Count, f.RelPath);
                     // Load before creating the file, so a failure doesn't leave an empty file behind.
-                    byte[] data = load(f);
+                    byte[] data = Load(f);
                     var dest = Path.Combine(output, f.RelPath.Replace('/', Path.DirectorySeparatorChar));
                     // This also creates the output folder itself when the first file is written.
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));

@@ -24,7 +24,6 @@ namespace GModAddonShrinker {
 		static readonly object gate = new object();
 		static Dictionary<string, Entry> index;   // lower-cased, "/" separated, with extension; null = not loaded yet
 		static string gmod;
-		static Func<string, string> gz;
 
 		public static void Load() {
 			lock (gate) {

@@ -353,7 +353,7 @@ namespace GModAddonShrinker
             resetPictureBtn.Click += delegate { picturePath = null; UpdatePicture(); };
             showSaveBtn.Click += delegate { ShowSaveOptions(savePanel.Visibility != Visibility.Visible); };
             uploadBtn.Click += async delegate { await UploadAsync(); };
-            legalBtn.Click += delegate { OpenUrl("https://steamcommunity.com/sharedfiles/workshoplegalagreement"); };
+            legalBtn.Click += delegate { OpenUrl(WorkshopUpload.LegalAgreementUrl); };
             detailToggle.Checked += delegate { Replan(); };
             detailToggle.Unchecked += delegate { Replan(); };
             vtxToggle.Checked += delegate { Replan(); };
@@ -1513,7 +1513,7 @@ namespace GModAddonShrinker
             string note = Path.GetFileName(path) + ": "
                 + (known ? w + " × " + h + " pixels, " : "") + Fmt.Size(size) + ".";
             if (!WorkshopPicture.UsableAsIs(path))
-                note += size > 1000000
+                note += size > WorkshopPicture.MaxBytes
                     ? " That's over 1 MB, so it's cropped square and saved at 512 × 512 for the upload."
                     : " Steam doesn't take this kind of picture, so it's cropped square and saved as a 512 × 512 JPG for the upload.";
             else if (known && w != h)
@@ -1763,9 +1763,9 @@ namespace GModAddonShrinker
             }
             else
             {
-                string dlg = FolderPicker.Pick(this, "Choose where to save the folder", outDir);
-                if (dlg == null) return;
-                outDir = dlg;
+                string folder = FolderPicker.Pick(this, "Choose where to save the folder", outDir);
+                if (folder == null) return;
+                outDir = folder;
             }
             // From now on, switching between zip and folder keeps this place.
             customDir = true;

@@ -208,7 +208,6 @@ namespace GModAddonShrinker
             texOverlayInner.Margin = new Thickness(sizes.Count > 0 ? 212 : 18, 14, 18, 18);
             foreach (var a in sizes)
             {
-                var opt = a;
                 var label = new TextBlock
                 {
                     Text = a.Label ?? (a.Side == 0 ? "Auto" : a.Side.ToString(CultureInfo.InvariantCulture)),
@@ -270,7 +269,7 @@ namespace GModAddonShrinker
                     // The callback is copied now, so a later SetSizes can't change which one runs.
                     // It is deferred so that if picking calls SetSizes, which clears and rebuilds
                     // this list, that happens after this Checked event has finished.
-                    Dispatcher.BeginInvoke(new Action(() => pick(opt.Side)));
+                    Dispatcher.BeginInvoke(new Action(() => pick(a.Side)));
                 };
                 sizeList.Children.Add(rb);
             }
@@ -512,10 +511,9 @@ namespace GModAddonShrinker
             modelNotes.Clear();
             foreach (var m in source.Models)
             {
-                var pm = m;
                 var name = new TextBlock
                 {
-                    Text = Path.GetFileNameWithoutExtension(pm.Name),
+                    Text = Path.GetFileNameWithoutExtension(m.Name),
                     FontSize = 14,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = Ui.B("Text"),
@@ -523,7 +521,7 @@ namespace GModAddonShrinker
                 };
                 var note = new TextBlock
                 {
-                    Text = RoleText(pm.Role) + "  ·  checking…",
+                    Text = RoleText(m.Role) + "  ·  checking…",
                     Style = Ui.S("Small"),
                     Margin = new Thickness(0, 1, 0, 0),
                 };
@@ -535,12 +533,12 @@ namespace GModAddonShrinker
                 {
                     Style = rowStyle,
                     Content = panel,
-                    ToolTip = pm.Path,
+                    ToolTip = m.Path,
                     Margin = new Thickness(0, 0, 0, 2),
                 };
-                row.Click += (s, e) => { if (pm.Key != selectedKey || loaded == null) Load(pm, false); };
-                modelRows[pm.Key] = row;
-                modelNotes[pm.Key] = note;
+                row.Click += (s, e) => { if (m.Key != selectedKey || loaded == null) Load(m, false); };
+                modelRows[m.Key] = row;
+                modelNotes[m.Key] = note;
                 modelList.Children.Add(row);
             }
             MarkSelected();
@@ -710,10 +708,9 @@ namespace GModAddonShrinker
                 {
                     if (v != loadVersion) return;
                     MakeMaterial(src, l, i);
-                    int mi = i;
                     // Posted one material at a time. Each is checked against the version again on
                     // the UI thread, since the model may have been switched after the post.
-                    Dispatcher.BeginInvoke(new Action(() => { if (v == loadVersion) MaterialReady(mi); }));
+                    Dispatcher.BeginInvoke(new Action(() => { if (v == loadVersion) MaterialReady(i); }));
                 }
             });
             // Hidden only by the newest load; an older one that finished late must not hide the
@@ -1064,7 +1061,6 @@ namespace GModAddonShrinker
             foreach (int i in used)
             {
                 var c = l.Checks[i];
-                int mi = i;
 
                 var thumb = new Border
                 {
@@ -1109,7 +1105,7 @@ namespace GModAddonShrinker
                     Margin = new Thickness(0, 0, 0, 2),
                     ToolTip = "materials/" + c.Material + ".vmt" + (c.BaseTexture != null ? "\n" + c.BaseTexture : ""),
                 };
-                row.Click += (s, e) => ShowTexture(mi);
+                row.Click += (s, e) => ShowTexture(i);
                 materialRows[i] = new MaterialRow { Row = row, Thumb = thumb, Info = info, Problems = problems };
                 materialList.Children.Add(row);
                 UpdateMaterialRow(i);
@@ -1420,8 +1416,8 @@ namespace GModAddonShrinker
             hitboxKeyTitle.Text = boxes.Count == 0 ? "No hitboxes" :
                 boxes.Count == 1 ? "1 hitbox" : boxes.Count + " hitboxes";
             hitboxKeyList.Children.Clear();
-            // Group 0 gets sort key 99, so it is listed last.
-            foreach (var g in boxes.GroupBy(b => HitboxLayer.KeyGroup(b.Group)).OrderBy(g => g.Key == 0 ? 99 : g.Key))
+            // The generic group gets sort key 99, so it is listed last.
+            foreach (var g in boxes.GroupBy(b => HitboxLayer.KeyGroup(b.Group)).OrderBy(g => g.Key == HitGroup.G_Generic ? 99 : g.Key))
             {
                 var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 var dot = new Border
@@ -1459,7 +1455,7 @@ namespace GModAddonShrinker
             if (m.HitboxError != null) note = "The hitboxes couldn't be read: " + m.HitboxError + ".";
             else if (l.Info.Role == ModelRole.Hands) { note = "Hands are only seen in first person, so " + (boxes.Count == 0 ? "they don't need hitboxes." : "their hitboxes aren't used in game."); warn = false; }
             else if (boxes.Count == 0) note = "Shots may go straight through this model in game.";
-            else if ((l.Info.Role == ModelRole.Player || l.Info.Role == ModelRole.Npc) && !boxes.Any(b => b.Group == 1))
+            else if ((l.Info.Role == ModelRole.Player || l.Info.Role == ModelRole.Npc) && !boxes.Any(b => b.Group == HitGroup.G_Head))
                 note = "No hitbox counts as the head, so headshots won't do extra damage.";
             else { note = "Point at a box to see which bone it's on."; warn = false; }
             hitboxNote.Text = note;

@@ -341,11 +341,8 @@ namespace GModAddonShrinker
                     // m_rgchTitle is a 129-byte char array 24 bytes into
                     // SteamUGCDetails_t.
                     byte[] tb = new byte[129];
-                    // The title is copied from 24 bytes into the details. The offset is written
-                    // with CreateItemResultSize, whose value is also 24, so changing that constant
-                    // moves the title read too. A title with no terminator in its 129 bytes is
-                    // read whole.
-                    Marshal.Copy(buf + CreateItemResultSize, tb, 0, tb.Length);
+                    // A title with no terminator in its 129 bytes is read whole.
+                    Marshal.Copy(buf + 24, tb, 0, tb.Length);
 
                     Int32 end = Array.IndexOf(tb, (byte)0);
                     // These two offsets into the details buffer are read as an unsigned
@@ -790,8 +787,8 @@ namespace GModAddonShrinker
                 // The app id is passed through these variables so that start-up attaches to app
                 // 4000. They're removed in the finally whether or not start-up worked, so they
                 // don't stay in the process environment.
-                Environment.SetEnvironmentVariable("SteamAppId", 4000u.ToString());
-                Environment.SetEnvironmentVariable("SteamGameId", 4000u.ToString());
+                Environment.SetEnvironmentVariable("SteamAppId", "4000");
+                Environment.SetEnvironmentVariable("SteamGameId", "4000");
 
                 try
                 {
@@ -951,7 +948,7 @@ namespace GModAddonShrinker
                 // item still gets one last look for its file before the wait gives up.
                 if (DateTime.UtcNow - lastChange > TimeSpan.FromMinutes(2))
                 {
-                    string p = installed ? InstalledPath(item.Id, out var where2) : null;
+                    string p = installed ? InstalledPath(item.Id, out _) : null;
 
                     if (p != null)
                         return p;
